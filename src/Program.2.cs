@@ -32,7 +32,7 @@ namespace CSharpSDL2Test
 
     internal class Program
     {
-        static string libretroThumbsPage = "https://thumbnails.libretro.com";
+        static string libretroThumbsPage = Environment.GetEnvironmentVariable("THUMBNAILS_URL") ?? "https://thumbnails.libretro.com";
         static List<string> drives = new List<string> { "/mnt/mmc/roms", "/mnt/sdcard/roms", "/mnt/usb/roms" };
         static string infoDirectory = "/mnt/mmc/MUOS/info";
         static string font="NotoSans-Regular.ttf";
