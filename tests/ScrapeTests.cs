@@ -28,9 +28,10 @@ namespace CSharpSDL2Test.Tests
                 stubs = Path.GetDirectoryName(stubs)!;
             }
             stubs = Path.Combine(stubs, "stubs");
-            foreach (var file in Directory.GetFiles(Path.Combine(stubs, "sdcard"), "*", SearchOption.AllDirectories))
+            string sdcard = Path.Combine(stubs, "sdcard");
+            foreach (var file in Directory.GetFiles(sdcard, "*", SearchOption.AllDirectories))
             {
-                string copy = Path.Combine(card, Path.GetRelativePath(Path.Combine(stubs, "sdcard"), file));
+                string copy = Path.Combine(card, Path.GetRelativePath(sdcard, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
                 File.Copy(file, copy);
             }
@@ -39,12 +40,8 @@ namespace CSharpSDL2Test.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var start = new ProcessStartInfo("python3") { RedirectStandardError = true };
-            foreach (var arg in new[] { "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", Path.Combine(stubs, "thumbnails") })
-            {
-                start.ArgumentList.Add(arg);
-            }
-            server = Process.Start(start)!;
+            var arguments = new[] { "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", Path.Combine(stubs, "thumbnails") };
+            server = Process.Start(new ProcessStartInfo("python3", arguments) { RedirectStandardError = true })!;
             server.BeginErrorReadLine();
             ProgramState.WaitUntil(() =>
             {
