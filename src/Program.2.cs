@@ -375,6 +375,11 @@ namespace CSharpSDL2Test
                             //Grab image list from https://thumbnails.libretro.com/Sony%20-%20PlayStation/
                             string baseUrl = libretroThumbsPage + "/" + CoreMapping.coreMapping[systemName] + "/Named_Boxarts";
                             str = GetHTTPString(baseUrl)!;
+                            if (str == null)
+                            {
+                                AddLineToLog("Failed to retrieve boxart list for " + systemName, EZSDL_Color.Red);
+                                continue;
+                            }
 
                             List<string> boxartNames = regex.Matches(str!)
                                 .Select(x => HttpUtility.UrlDecode(x.Groups[2].Value))
