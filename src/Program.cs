@@ -86,14 +86,16 @@ namespace CSharpSDL2Test
     public static class SDLLog
     {
         /// <summary>
-        /// The format and arguments go to both the console and the log file. The file is opened in
-        /// append mode and closed on every call, so each line is flushed right away.
+        /// The format and arguments go to both the console and the log file; with no arguments the
+        /// text is written as it is. The file is opened in append mode and closed on every call, so
+        /// each line is flushed right away.
         /// </summary>
         public static void Log(string format, params object[] arg)
         {
             using StreamWriter writer = new StreamWriter("sdl_log.txt", true);
-            Console.WriteLine(format, arg);
-            writer.WriteLine(format, arg);
+            string line = arg.Length == 0 ? format : string.Format(format, arg);
+            Console.WriteLine(line);
+            writer.WriteLine(line);
         }
     }
 
