@@ -294,13 +294,14 @@ namespace CSharpSDL2Test
                 return false;
             }
 
-            if (SDL_image.IMG_Init(SDL_image.IMG_InitFlags.IMG_INIT_PNG | SDL_image.IMG_InitFlags.IMG_INIT_JPG) < 0)
+            var imgFlags = SDL_image.IMG_InitFlags.IMG_INIT_PNG | SDL_image.IMG_InitFlags.IMG_INIT_JPG;
+            if ((SDL_image.IMG_Init(imgFlags) & (int)imgFlags) != (int)imgFlags)
             {
                 SDLLog.Log($"There was an issue initializing SDL_image. {SDL.SDL_GetError()}");
                 return false;
             }
 
-            if (SDL_mixer.Mix_Init(SDL_mixer.MIX_InitFlags.MIX_INIT_MP3) < 0)
+            if ((SDL_mixer.Mix_Init(SDL_mixer.MIX_InitFlags.MIX_INIT_MP3) & (int)SDL_mixer.MIX_InitFlags.MIX_INIT_MP3) == 0)
             {
                 SDLLog.Log($"There was an issue initializing SDL_mixer. {SDL.SDL_GetError()}");
                 return false;
