@@ -625,15 +625,17 @@ namespace CSharpSDL2Test
 
         /// <summary>
         /// The bytes are copied to unmanaged memory so SDL can read them. Passing 1 to IMG_Load_RW
-        /// tells it to close the RWops. The buffer itself is freed at the end. The output size is
-        /// rounded to the nearest pixel. For example, 100×0.5 with +0.5 gives 50.
+        /// tells it to close the RWops. The buffer itself is freed once the image is loaded. The
+        /// output size is rounded to the nearest pixel. For example, 100×0.5 with +0.5 gives 50.
         /// </summary>
         public void SaveImageFromBytes(byte[] imgData, string dstFile, float zoomX = 1f, float zoomY = 1f)
         {
             var imgAlloc  = Marshal.AllocHGlobal(imgData.Length);
             Marshal.Copy(imgData, 0, imgAlloc, imgData.Length);
+            var imagePtr = SDL_image.IMG_Load_RW(SDL.SDL_RWFromMem(imgAlloc, imgData.Length), 1);
+            Marshal.FreeHGlobal(imgAlloc);
 
-            using (var image = new EZSDL_Surface(SDL_image.IMG_Load_RW(SDL.SDL_RWFromMem(imgAlloc, imgData.Length), 1)))
+            using (var image = new EZSDL_Surface(imagePtr))
             {
                 using (var convertedImage = new EZSDL_Surface(SDL.SDL_ConvertSurfaceFormat(image.surfacePtr, SDL.SDL_PIXELFORMAT_RGBA8888, 0)))
                 {
@@ -647,8 +649,6 @@ namespace CSharpSDL2Test
                     }
                 }
             }
-
-            Marshal.FreeHGlobal(imgAlloc);
         }
 
         /// <summary>
