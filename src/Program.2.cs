@@ -106,18 +106,18 @@ namespace CSharpSDL2Test
         }
         static void OutputLine(EZSDL sdl,object text,object value,ref int lineHeight,bool selected)
         {
-            EZSDL_Color sendColor1 = EZSDL_Color.White;
-            EZSDL_Color sendColor2 = light_gold;
+            EZSDL_Color labelColor = EZSDL_Color.White;
+            EZSDL_Color valueColor = light_gold;
             if (selected)
             {
                 sdl.HorizGradientRect(light_gold, dark_gold, 0, lineHeight, 640, 30);
-                sendColor1 = EZSDL_Color.Black;
-                sendColor2 = EZSDL_Color.White;
+                labelColor = EZSDL_Color.Black;
+                valueColor = EZSDL_Color.White;
             }
             // The value is drawn right after the label, so both sit on one line whose height sets
             // the next line.
-            EZSDL_Rect strRect1=sdl.RenderText(font,20, text.ToString(),5, lineHeight,sendColor1,true,0);
-            sdl.RenderText(font, 20, value.ToString(), strRect1.x2, strRect1.y, sendColor2, true, 0);
+            EZSDL_Rect strRect1=sdl.RenderText(font,20, text.ToString(),5, lineHeight,labelColor,true,0);
+            sdl.RenderText(font, 20, value.ToString(), strRect1.x2, strRect1.y, valueColor, true, 0);
             lineHeight += strRect1.h;
         }
         static void Main(string[] args)

@@ -140,9 +140,9 @@ namespace CSharpSDL2Test
         /// <summary>
         /// The pointer is taken as an existing texture and is destroyed on Dispose.
         /// </summary>
-        public EZSDL_Texture(IntPtr surfacePtr, int width, int height)
+        public EZSDL_Texture(IntPtr texturePtr, int width, int height)
         {
-            texturePtr = surfacePtr;
+            this.texturePtr = texturePtr;
             this.width = width;
             this.height = height;
         }
@@ -516,12 +516,12 @@ namespace CSharpSDL2Test
         }
 
         /// <summary>
-        /// The corner radius is given in pixels, despite the parameter name. Coordinates are cut to
-        /// short, so values outside ±32767 wrap around.
+        /// The corner radius is given in pixels. Coordinates are cut to short, so values outside
+        /// ±32767 wrap around.
         /// </summary>
-        public void DrawRoundedRectangle(EZSDL_Rect rect, EZSDL_Color color, int radians = 10)
+        public void DrawRoundedRectangle(EZSDL_Rect rect, EZSDL_Color color, int radius = 10)
         {
-            SDL2_gfx.roundedRectangleRGBA(renderer, (short)rect.x, (short)rect.y, (short)rect.x2, (short)rect.y2, (short)radians, color.color.r, color.color.g, color.color.b, color.color.a);
+            SDL2_gfx.roundedRectangleRGBA(renderer, (short)rect.x, (short)rect.y, (short)rect.x2, (short)rect.y2, (short)radius, color.color.r, color.color.g, color.color.b, color.color.a);
         }
 
         public void DrawRectangle(EZSDL_Rect rect, EZSDL_Color color)
