@@ -322,7 +322,7 @@ namespace CSharpSDL2Test
                     infoDirectory = "C:\\Downloads\\RG35XXSP\\emudrive\\info";
                     drives = new List<string> { "C:\\Downloads\\RG35XXSP\\ROMS" };
                 }
-                string str = GetHTTPString(libretroThumbsPage!)!;
+                string str = GetHTTPString(libretroThumbsPage);
                 if (str != null)
                 {
                     AddLineToLog("Retrieved systems from thumbnails.libretro.com");
@@ -342,7 +342,7 @@ namespace CSharpSDL2Test
                     .Select(x => x.Replace("/", ""))
                     .ToList();
                 AddLineToLog($"Found {directories.Count} systems");
-                string[] coreDirectories = Directory.GetDirectories(Path.Combine(infoDirectory!, "core"));
+                string[] coreDirectories = Directory.GetDirectories(Path.Combine(infoDirectory, "core"));
                 AddLineToLog($"Found {coreDirectories.Length} muOS active directories");
                 if (quitThread)
                 {
@@ -355,13 +355,13 @@ namespace CSharpSDL2Test
                         return;
                     }
                     AddLineToLog("Processing directory " + coreDir);
-                    string cfgFile = Path.Combine(coreDir, "core.cfg")!;
+                    string cfgFile = Path.Combine(coreDir, "core.cfg");
                     if (!File.Exists(cfgFile))
                     {
                         AddLineToLog("Unable to read cfg file: " + cfgFile, light_gold);
                         continue;
                     }
-                    using (StreamReader sr = new StreamReader(cfgFile!))
+                    using (StreamReader sr = new StreamReader(cfgFile))
                     {
                         // The core type is read from the second line of core.cfg; the first line
                         // is skipped.
@@ -374,19 +374,19 @@ namespace CSharpSDL2Test
                         {
                             //Grab image list from https://thumbnails.libretro.com/Sony%20-%20PlayStation/
                             string baseUrl = libretroThumbsPage + "/" + CoreMapping.coreMapping[systemName] + "/Named_Boxarts";
-                            str = GetHTTPString(baseUrl)!;
+                            str = GetHTTPString(baseUrl);
                             if (str == null)
                             {
                                 AddLineToLog("Failed to retrieve boxart list for " + systemName, EZSDL_Color.Red);
                                 continue;
                             }
 
-                            List<string> boxartNames = regex.Matches(str!)
+                            List<string> boxartNames = regex.Matches(str)
                                 .Select(x => HttpUtility.UrlDecode(x.Groups[2].Value))
                                 .Where(x => x != "../")
                                 .ToList();
                             
-                            string systemDir = Path.GetFileName(coreDir!)!;
+                            string systemDir = Path.GetFileName(coreDir);
                             foreach (var drive in drives)
                             {
                                 if (quitThread)
@@ -457,7 +457,6 @@ namespace CSharpSDL2Test
                                             }
                                             else
                                             {
-                                                string? romMatch = bestRomName != null ? FuzzyMatcher.CleanString(bestRomName) : null;
                                                 AddLineToLog($"Unable to match: {cleanRom}", light_gold);
                                             }
                                         }
@@ -534,8 +533,7 @@ namespace CSharpSDL2Test
         /// </summary>
         public static void WriteException(Exception ex)
         {
-            string str = ex.Message;
-            Console.WriteLine(str);
+            Console.WriteLine(ex.Message);
 
             StackTrace stackTrace = new StackTrace(ex, true);
             foreach (var frame in stackTrace.GetFrames())

@@ -320,7 +320,7 @@ namespace CSharpSDL2Test
             this.resolutionX = resolutionX;
             this.resolutionY = resolutionY;
 
-            var joypad = SDL.SDL_JoystickOpen(0);
+            SDL.SDL_JoystickOpen(0);
 
             window = SDL.SDL_CreateWindow("SDL Window", SDL.SDL_WINDOWPOS_UNDEFINED, SDL.SDL_WINDOWPOS_UNDEFINED, resolutionX, resolutionY, SDL.SDL_WindowFlags.SDL_WINDOW_SHOWN);
             if (window == IntPtr.Zero)
@@ -642,8 +642,6 @@ namespace CSharpSDL2Test
                     var format = Marshal.PtrToStructure<SDL.SDL_PixelFormat>(convertedImage.surface.format);
                     using (var outputImage = new EZSDL_Surface(SDL.SDL_CreateRGBSurfaceWithFormat(convertedImage.surface.flags, (int)((convertedImage.surface.w * zoomX)+0.5), (int)((convertedImage.surface.h * zoomY)+0.5), format.BitsPerPixel, format.format)))
                     {
-                        var destFormat = Marshal.PtrToStructure<SDL.SDL_PixelFormat>(outputImage.surface.format);
-
                         SDL.SDL_BlitScaled(convertedImage.surfacePtr, ref convertedImage.surface.clip_rect, outputImage.surfacePtr, ref outputImage.surface.clip_rect);
                         SDL_image.IMG_SavePNG(outputImage.surfacePtr, dstFile);
                     }
