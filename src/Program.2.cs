@@ -110,7 +110,7 @@ namespace CSharpSDL2Test
             EZSDL_Color valueColor = light_gold;
             if (selected)
             {
-                sdl.HorizGradientRect(light_gold, dark_gold, 0, lineHeight, 640, 30);
+                sdl.HorizGradientRect(light_gold, dark_gold, 0, lineHeight, sdl.resolutionX, 30);
                 labelColor = EZSDL_Color.Black;
                 valueColor = EZSDL_Color.White;
             }
